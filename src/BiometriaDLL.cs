@@ -118,8 +118,8 @@ namespace Biometriadll
                 {
                     for (int i = 0; i < nNumDevice; i++)
                     {
-                        // Only leading devices with these names are tried. The loop stops at the
-                        // first device whose name differs, and it returns after the first match.
+                        // Only devices with these names are tried. Others are skipped, and the loop
+                        // returns after the first match.
                         if (m_DeviceInfoEx[i].Name == "FOH02RF" || m_DeviceInfoEx[i].Name == "FOH02CRF")
                         {
                             short nDeviceID1 = 0xff;
@@ -267,7 +267,7 @@ namespace Biometriadll
                             return null;
                         }
                         else
-                            break;
+                            continue;
                     }
                 }
                 else

@@ -31,6 +31,7 @@ namespace Biometriadll.Tests
 
         [Theory]
         [InlineData("FOH02RF:0x13")]
+        [InlineData("OTHER:0x11,FOH02RF:0x13")]
         public void GetBytesBio_ReturnsRecordWithChecksum(string devices)
         {
             Environment.SetEnvironmentVariable("UCBIO_DEVICES", devices);
