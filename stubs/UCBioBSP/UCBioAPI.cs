@@ -58,9 +58,9 @@ namespace UNIONCOMM.SDK.UCBioBSP
             for (int i = 0; i < entries.Length; i++)
             {
                 string[] parts = entries[i].Split(':');
-                byte nameId = Convert.ToByte(parts[1].Trim(), 16);
+                byte nameId = Convert.ToByte(parts[1], 16);
                 byte instance = (byte)deviceInfo.Take(i).Count(d => d.NameID == nameId);
-                deviceInfo[i] = new Type.DEVICE_INFO_EX { Name = parts[0].Trim(), NameID = nameId, Instance = instance };
+                deviceInfo[i] = new Type.DEVICE_INFO_EX { Name = parts[0], NameID = nameId, Instance = instance };
                 nDeviceID[i] = (short)(nameId + (instance << 8));
             }
             return 0;
