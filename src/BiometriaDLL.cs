@@ -248,9 +248,7 @@ namespace Biometriadll
 
                                     checksum = CalculaCheckSum(retorno);
                                 }
-                                // The device is closed whether enroll succeeded or not. retorno
-                                // stays null when enroll failed.
-                                m_UCBioAPI.CloseDevice(m_OpenedDeviceID);
+                                // retorno stays null when enroll failed.
                                 return retorno;
                             }
                             // A failed OpenDevice reaches this point. Code 0x201 is reported as a
@@ -275,8 +273,11 @@ namespace Biometriadll
             }
             finally
             {
-                // The enrolled handle is cleared on every exit path, including exceptions.
+                // The enrolled handle is cleared and the opened reader closed on every exit path,
+                // including exceptions.
                 m_hEnrolledFIR = null;
+                if (m_OpenedDeviceID != 0)
+                    m_UCBioAPI.CloseDevice(m_OpenedDeviceID);
             }
             return retorno;
         }
