@@ -299,48 +299,47 @@ namespace Biometriadll
             // On any failure cod stays empty and msgerro is not set.
             msgerro = "";
             cartao scardser;
-            int hHandled;
-            int ret = UCBioAPI_Init(out hHandled);
+            int hHandle;
+            int ret = UCBioAPI_Init(out hHandle);
             if (ret == 0)
             {
                 // Device id 0x13 is tried first and 0x1f second. nDeviceID1 keeps the id that was
                 // attempted last, and that is the one closed later.
                 Int16 nDeviceID1 = 0x13;
-                uint ret_dev = UCBioAPI_OpenDevice(hHandled, nDeviceID1);
+                uint ret_dev = UCBioAPI_OpenDevice(hHandle, nDeviceID1);
                 if (ret_dev != 0)
                 {
                     nDeviceID1 = 0x1f;
-                    ret_dev = UCBioAPI_OpenDevice(hHandled, nDeviceID1);
+                    ret_dev = UCBioAPI_OpenDevice(hHandle, nDeviceID1);
                 }
                 if (ret_dev == 0)
                 {
-                    // le is an out parameter, so this starting value is overwritten by the call.
-                    ushort le = 5;
-                    UInt16 ledd = 0x1;
-                    ret_dev = UCBioAPI_SC_ReadSerial(hHandled, out scardser, out le, ledd);
+                    // nResultLen is an out parameter, so this starting value is overwritten by the call.
+                    ushort nResultLen = 5;
+                    UInt16 wLed = 0x1;
+                    ret_dev = UCBioAPI_SC_ReadSerial(hHandle, out scardser, out nResultLen, wLed);
                     if (ret_dev == 0)
                     {
-                        string aaa = intToHexString(scardser.cartaocod[0]);
+                        string hex = intToHexString(scardser.cartaocod[0]);
 
                         // The first word is padded to 8 hex digits so the fixed Substring offsets
                         // always land on byte boundaries.
-                        while (aaa.Length < 8)
-                            aaa = "0" + aaa;
-                        aaa = aaa + intToHexString(scardser.cartaocod[1]);
+                        while (hex.Length < 8)
+                            hex = "0" + hex;
+                        hex = hex + intToHexString(scardser.cartaocod[1]);
 
-                        string bb = aaa;
                         // This reverses the byte order of the first 32-bit word and then appends
                         // the low byte of the second. For example, "12345678" + "9A" becomes
                         // "785634129A".
-                        string cc = bb.Substring(6, 2) + bb.Substring(4, 2) + bb.Substring(2, 2) + bb.Substring(0, 2) + bb.Substring(8, 2);
+                        string reversedHex = hex.Substring(6, 2) + hex.Substring(4, 2) + hex.Substring(2, 2) + hex.Substring(0, 2) + hex.Substring(8, 2);
 
                         // The reordered hex is parsed as a number and printed as 14 decimal digits
                         // with leading zeros.
-                        cod = long.Parse(cc, System.Globalization.NumberStyles.HexNumber).ToString("00000000000000");
+                        cod = long.Parse(reversedHex, System.Globalization.NumberStyles.HexNumber).ToString("00000000000000");
                     }
-                    UCBioAPI_CloseDevice(hHandled, nDeviceID1);
+                    UCBioAPI_CloseDevice(hHandle, nDeviceID1);
                 }
-                UCBioAPI_Terminate(hHandled);
+                UCBioAPI_Terminate(hHandle);
             }
             return cod;
         }
