@@ -125,14 +125,11 @@ namespace Biometriadll
                             short nDeviceID1 = 0xff;
                             unchecked
                             {
-                                Int32 qq = m_DeviceInfoEx[i].NameID;
-                                Int32 ww = m_DeviceInfoEx[i].Instance << 8;
-
                                 // The device id packs NameID into the low byte and Instance into
                                 // the high byte. For example, NameID 0x13 with Instance 1 gives
                                 // 0x0113. The unchecked block makes a sum above Int16 range wrap
                                 // instead of throwing.
-                                nDeviceID1 = (Int16)(qq + ww);
+                                nDeviceID1 = (Int16)(m_DeviceInfoEx[i].NameID + (m_DeviceInfoEx[i].Instance << 8));
                             }
                             // Any previously opened id is closed before opening the chosen reader.
                             // m_OpenedDeviceID is 0 on the first pass.
@@ -190,33 +187,33 @@ namespace Biometriadll
                                     byte[] min = BitConverter.GetBytes(data.Minute);
                                     byte[] sec = BitConverter.GetBytes(data.Second);
 
-                                    byte[] BHead2 = new byte[59];
+                                    byte[] BHead = new byte[59];
                                     string head = "41 01 20 03"; //portimport
-                                    string[] lencard = head.Split(' ');
+                                    string[] headParts = head.Split(' ');
 
-                                    BHead2[0] = idb[0];
-                                    BHead2[1] = idb[1];
-                                    BHead2[2] = idb[2];
-                                    BHead2[3] = idb[3];
+                                    BHead[0] = idb[0];
+                                    BHead[1] = idb[1];
+                                    BHead[2] = idb[2];
+                                    BHead[3] = idb[3];
                                     // The first header token is written after the id. The
                                     // remaining three tokens close the header at 56 to 58 and are
                                     // reused as separators between fingers.
-                                    BHead2[4] = Convert.ToByte((int)Convert.ToInt32(lencard[0], 16));  //merge l1
+                                    BHead[4] = Convert.ToByte(Convert.ToInt32(headParts[0], 16));  //merge l1
                                     //5 a 7 todas as solitacoes
-                                    BHead2[8] = ano[0];  //portimport
-                                    BHead2[9] = ano[1];
-                                    BHead2[10] = mes[0];
-                                    BHead2[11] = dia[0];
-                                    BHead2[12] = hora[0];
-                                    BHead2[13] = min[0];
-                                    BHead2[14] = sec[0];
+                                    BHead[8] = ano[0];  //portimport
+                                    BHead[9] = ano[1];
+                                    BHead[10] = mes[0];
+                                    BHead[11] = dia[0];
+                                    BHead[12] = hora[0];
+                                    BHead[13] = min[0];
+                                    BHead[14] = sec[0];
 
                                     for (int e = 15; e < 56; e++)  //reservados
-                                        BHead2[e] = 0;
+                                        BHead[e] = 0;
 
-                                    BHead2[56] = System.Convert.ToByte((int)System.Convert.ToInt32(lencard[1], 16)); //merge l2
-                                    BHead2[57] = System.Convert.ToByte((int)System.Convert.ToInt32(lencard[2], 16));//merge l3
-                                    BHead2[58] = System.Convert.ToByte((int)System.Convert.ToInt32(lencard[3], 16));//merge l4
+                                    BHead[56] = Convert.ToByte(Convert.ToInt32(headParts[1], 16)); //merge l2
+                                    BHead[57] = Convert.ToByte(Convert.ToInt32(headParts[2], 16));//merge l3
+                                    BHead[58] = Convert.ToByte(Convert.ToInt32(headParts[3], 16));//merge l4
 
                                     // The size is 800 bytes per finger for its two templates, plus
                                     // 3 separator bytes per finger, plus 56. For example, two
@@ -224,8 +221,8 @@ namespace Biometriadll
                                     retorno = new byte[(m_ExportData.FingerInfo.Length * 800) + (m_ExportData.FingerInfo.Length * 3) + 56];
 
                                     int c = 0;
-                                    for (; c < BHead2.Length; c++)
-                                        retorno[c] = BHead2[c];
+                                    for (; c < BHead.Length; c++)
+                                        retorno[c] = BHead[c];
 
                                     for (int j = 0; j < m_ExportData.FingerInfo.Length; j++)
                                     {
@@ -240,9 +237,9 @@ namespace Biometriadll
                                         // last one.
                                         if (j + 1 < m_ExportData.FingerInfo.Length)
                                         {
-                                            retorno[c++] = BHead2[56];
-                                            retorno[c++] = BHead2[57];
-                                            retorno[c++] = BHead2[58];
+                                            retorno[c++] = BHead[56];
+                                            retorno[c++] = BHead[57];
+                                            retorno[c++] = BHead[58];
                                         }
                                     }
 
@@ -264,8 +261,6 @@ namespace Biometriadll
 
                             return null;
                         }
-                        else
-                            continue;
                     }
                 }
                 else
