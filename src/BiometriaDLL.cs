@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Text;
 using UNIONCOMM.SDK.UCBioBSP;
 using Type = UNIONCOMM.SDK.UCBioBSP.UCBioAPI.Type;
 
@@ -86,7 +85,7 @@ namespace Biometriadll
         static string intToHexString(uint b)
         {
             // This gives uppercase hex with at least two digits. For example, 10 becomes "0A".
-            return padString(String.Format("{0}", b.ToString("X")));
+            return padString(b.ToString("X"));
         }
         static string padString(string s)
         {
